@@ -1,0 +1,12 @@
+using System;
+using System.Timers;
+using HidLibrary;
+using Newtonsoft.Json;
+using log4net;
+
+namespace HorizonShippingApp
+{
+	[JsonConverter( typeof( Newtonsoft.Json.Converters.StringEnumConverter ) )]
+	[Serializable()]
+	public enum ScaleStatus { OK, NOT_CONNECTED, UNABLE_TO_OPEN, FAULT, OVERWEIGHT, UNDER_ZERO, REQUIRES_CALIBRATION, REQUIRES_REZEROING, UNKNOWN };
+}
