@@ -44,6 +44,7 @@ namespace HorizonShippingApp
 
         public ScaleManager()
         {
+            InitializeComponent();
             disconnectedTimer.Interval = DISCONNECTTIMER_INTERVAL;
             disconnectedTimer.Tick += new EventHandler(disconnectedTimer_Tick);
             IntPtr handle = this.Handle;
