@@ -89,12 +89,16 @@ namespace HidLibrary
         {
             ThreadPool.QueueUserWorkItem(state =>
             {
-                Thread.Sleep(200);
-                string text;
-                try { text = File.ReadAllText(path); }
-                catch (IOException) { return; }
-                var data = text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)
-                    .Select(b => Convert.ToByte(b, 16)).ToArray();
+                byte[] data;
+                do // a scale hands whole reports: read again while the file is being rewritten
+                {
+                    Thread.Sleep(200);
+                    string text;
+                    try { text = File.ReadAllText(path); }
+                    catch (IOException) { return; }
+                    data = text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)
+                        .Select(b => Convert.ToByte(b, 16)).ToArray();
+                } while (data.Length < 5);
                 callback(new HidReport(data.Length + 1) { Data = data });
             });
         }
