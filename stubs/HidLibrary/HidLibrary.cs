@@ -29,7 +29,7 @@ namespace HidLibrary
 
         public static IEnumerable<HidDevice> Enumerate(int vendorId, params int[] productIds)
         {
-            if (string.IsNullOrEmpty(Folder) || !Directory.Exists(Folder))
+            if (string.IsNullOrEmpty(Folder))
                 return new HidDevice[0];
             return Directory.GetFiles(Folder)
                 .Where(path => DeviceName.IsMatch(Path.GetFileName(path))
