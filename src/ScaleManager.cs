@@ -84,6 +84,8 @@ namespace HorizonShippingApp
 
         private void OnDeviceRemoved()
         {
+            if (selectedDevice != null && selectedDevice.IsConnected)
+                return;
             deviceConnected = false;
             logger.Info("Device is removed");
             RefreshDevices();
@@ -303,6 +305,14 @@ namespace HorizonShippingApp
                     break;
                 case HidScaleUnit.Gram:
                     weight = value * Math.Pow(10, exponent);
+                    GetKgAndGrams(data, weight);
+                    break;
+                case HidScaleUnit.Kilogram:
+                    weight = 1000 * value * Math.Pow(10, exponent);
+                    GetKgAndGrams(data, weight);
+                    break;
+                case HidScaleUnit.Milligram:
+                    weight = value * Math.Pow(10, exponent) / 1000;
                     GetKgAndGrams(data, weight);
                     break;
             }

@@ -78,6 +78,7 @@ namespace HidLibrary
 
         public HidDeviceAttributes Attributes { get; private set; }
         public bool IsOpen { get; private set; }
+        public bool IsConnected { get { return File.Exists(path); } }
         public bool MonitorDeviceEvents { get; set; }
 
         public void OpenDevice()

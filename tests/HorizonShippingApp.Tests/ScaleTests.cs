@@ -25,12 +25,16 @@ namespace HorizonShippingApp.Tests
         }
 
         [Fact]
-        public void Ounces_pounds_and_under_zero_readings_are_converted()
+        public void Ounces_pounds_kilograms_milligrams_and_under_zero_readings_are_converted()
         {
             fixture.Scale("0922_8003", "04 0B FF 20 01");
             Assert.Equal("{\"avoirdupoisUnits\":{\"pounds\":1,\"ounces\":12.8},\"status\":\"OK\"}", fixture.NextPut());
             fixture.Scale("0922_8003", "04 0C FF 0F 00");
             Assert.Equal("{\"avoirdupoisUnits\":{\"pounds\":1,\"ounces\":8.0},\"status\":\"OK\"}", fixture.NextPut());
+            fixture.Scale("0922_8003", "04 03 FF 19 00");
+            Assert.Equal("{\"metricUnits\":{\"grams\":500,\"kilograms\":2.0},\"status\":\"OK\"}", fixture.NextPut());
+            fixture.Scale("0922_8003", "04 01 00 A0 86");
+            Assert.Equal("{\"metricUnits\":{\"grams\":34,\"kilograms\":0.0},\"status\":\"OK\"}", fixture.NextPut());
             fixture.Scale("0922_8003", "05 02 00 64 00");
             Assert.Equal("{\"metricUnits\":{\"grams\":-100,\"kilograms\":0.0},\"status\":\"UNDER_ZERO\"}", fixture.NextPut());
         }
@@ -49,8 +53,13 @@ namespace HorizonShippingApp.Tests
         [Fact]
         public void A_removed_scale_is_sent_as_not_connected_until_it_is_attached_again()
         {
+            File.WriteAllText(Path.Combine(fixture.Devices, "1234_5678"), ""); // another device, which leaves first
             fixture.Scale("0922_8003", "04 02 00 30 00");
             Assert.Equal("{\"metricUnits\":{\"grams\":48,\"kilograms\":0.0},\"status\":\"OK\"}", fixture.NextPut());
+            File.Delete(Path.Combine(fixture.Devices, "1234_5678"));
+            Assert.Null(fixture.NextPut(3000));
+            fixture.Scale("0922_8003", "04 02 00 38 00");
+            Assert.Equal("{\"metricUnits\":{\"grams\":56,\"kilograms\":0.0},\"status\":\"OK\"}", fixture.NextPut());
             File.Delete(Path.Combine(fixture.Devices, "0922_8003"));
             Assert.Equal("{\"status\":\"NOT_CONNECTED\"}", fixture.NextPut());
             fixture.Scale("0922_8003", "04 02 00 40 00");
