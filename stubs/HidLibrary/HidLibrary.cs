@@ -83,7 +83,7 @@ namespace HidLibrary
 
         public void OpenDevice()
         {
-            IsOpen = File.Exists(path);
+            IsOpen = IsConnected;
         }
 
         public void ReadReport(ReadReportCallback callback)
