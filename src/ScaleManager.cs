@@ -47,7 +47,6 @@ namespace HorizonShippingApp
             InitializeComponent();
             disconnectedTimer.Interval = DISCONNECTTIMER_INTERVAL;
             disconnectedTimer.Tick += new EventHandler(disconnectedTimer_Tick);
-            IntPtr handle = this.Handle;
             HidDevices.RegisterUsbDeviceNotification(this.Handle);
         }
 
@@ -66,8 +65,7 @@ namespace HorizonShippingApp
         protected override void WndProc(ref Message m)
         {
             base.WndProc(ref m);
-            var msg = m.Msg;
-            if (msg == 537)
+            if (m.Msg == 537)
             {
                 switch ((int)m.WParam)
                 {
@@ -216,7 +214,7 @@ namespace HorizonShippingApp
             int value,
                 exponent;
             HidScaleUnit unit;
-            HidScaleStatus status = HidScaleStatus.Fault; ;
+            HidScaleStatus status = HidScaleStatus.Fault;
             ParseSample(report.Data, 0, out value, out exponent, out unit, out status);
             if (status != HidScaleStatus.InMotion)
             {
@@ -325,8 +323,7 @@ namespace HorizonShippingApp
                 weight.HasValue ? (long?)Math.Truncate(weight.Value / 1000) : null
             );
             var roundedOff = weight - (data.metricUnits.kilograms * 1000);
-            long? grams = (long?)roundedOff;
-            data.metricUnits.grams = grams;
+            data.metricUnits.grams = (long?)roundedOff;
         }
 
         private void GetPoundAndOunces(ScaleData data, Double? weight)
@@ -346,9 +343,7 @@ namespace HorizonShippingApp
         private Boolean IsStale(ScaleData data)
         {
             var diff = DateTime.Now - lastPost.postedtime;
-            return (data.Equals(lastPost.data) && diff < STALE_INTERVAL)
-                ? true
-                : false;
+            return data.Equals(lastPost.data) && diff < STALE_INTERVAL;
         }
 
         private void SendData(ScaleData data)
@@ -381,7 +376,7 @@ namespace HorizonShippingApp
                         { NullValueHandling = NullValueHandling.Ignore }
                     );
                     logger.Info(string.Format("Sending data to server....{0}", json));
-                    var response = client.UploadString(url, "PUT", json);
+                    client.UploadString(url, "PUT", json);
                     lastPost.data = data;
                     lastPost.postedtime = DateTime.Now;
                     if (DataReceived != null)
