@@ -1,8 +1,5 @@
 using System;
-using System.Timers;
-using HidLibrary;
 using Newtonsoft.Json;
-using log4net;
 
 namespace HorizonShippingApp
 {

@@ -73,7 +73,7 @@ namespace HorizonShippingApp
                     }
                 }
                 catch (Exception e) {
-                    logger.Error(String.Format("Error communicating with webserver", new Object() { }), e);
+                    logger.Error("Error communicating with webserver", e);
                 }
             });
         }
