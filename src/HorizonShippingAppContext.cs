@@ -80,7 +80,7 @@ namespace HorizonShippingApp
 
         void OnScaleDataReceived(string response)
         {
-            String portname = String.Empty;
+            String errorCode = String.Empty;
             if (response != null && response.Length > 0)
             {
                 if (response.Contains("(") && response.Contains(")"))
@@ -89,9 +89,9 @@ namespace HorizonShippingApp
                     {
                         trayIcon = new NotifyIcon();
                     }
-                    portname = response.Split('(', ')')[1];
+                    errorCode = response.Split('(', ')')[1];
                     trayIcon.Icon = Properties.Resources.AppError;
-                    var errorMessage = string.Format("{0}: {1}", locResource.GetString("ServerError"), portname) + "\n" + ConfigurationManager.AppSettings["ProductVersion"] + " - " + locResource.GetString("ProductName");
+                    var errorMessage = string.Format("{0}: {1}", locResource.GetString("ServerError"), errorCode) + "\n" + ConfigurationManager.AppSettings["ProductVersion"] + " - " + locResource.GetString("ProductName");
                     if (errorMessage.Length > 63)
                     {
                         errorMessage = errorMessage.Substring(0, 60) + "...";
@@ -115,7 +115,7 @@ namespace HorizonShippingApp
         private void displayPortError()
         {
             trayIcon.Icon = Properties.Resources.AppError;
-            var errorMessage = string.Format("{0}", locResource.GetString("PortError")) + "\n" + ConfigurationManager.AppSettings["ProductVersion"] + " - " + locResource.GetString("ProductName");
+            var errorMessage = locResource.GetString("PortError") + "\n" + ConfigurationManager.AppSettings["ProductVersion"] + " - " + locResource.GetString("ProductName");
             if (errorMessage.Length > 63)
             {
                 errorMessage = errorMessage.Substring(0, 60) + "...";
@@ -145,7 +145,7 @@ namespace HorizonShippingApp
             var started = false;
             int prefixIndex = 0;
             var prefix = ConfigurationManager.AppSettings["ServerListenerPrefix"];
-            var prefixes = (prefix).Split(',');
+            var prefixes = prefix.Split(',');
             do
             {
                 try {
